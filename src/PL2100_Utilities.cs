@@ -272,9 +272,12 @@ namespace PL2100_Utilities
             int x;
             int crc16;
 
-            // Null, short or CRC-mismatched input returns without touching mframe, so err keeps
-            // whatever value it had before.
-            if (inBuff == null || inBuff.Length < 2) return;
+            // Null or short input is a frame error, and a CRC mismatch a check error.
+            if (inBuff == null || inBuff.Length < 2)
+            {
+                mframe.err = MODBUS_EXCEPTION.FRAME_ERROR;
+                return;
+            }
 
             x = inBuff.Length - 2;
 
@@ -282,8 +285,11 @@ namespace PL2100_Utilities
 
             // The CRC is sent low byte first. For example, a CRC of 0x1234 is expected as 0x34
             // 0x12.
-            if (inBuff[x] != (crc16 & 0xff)) return;
-            if (inBuff[x + 1] != (crc16 >> 8)) return;
+            if (inBuff[x] != (crc16 & 0xff) || inBuff[x + 1] != (crc16 >> 8))
+            {
+                mframe.err = MODBUS_EXCEPTION.CHK_ERROR;
+                return;
+            }
 
             if (mframe.opMode == MODBUS_OP_MODE.MASTER)
             {
