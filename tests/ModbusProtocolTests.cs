@@ -1,4 +1,3 @@
-using System;
 using System.Text;
 using Xunit;
 using static PL2100_Utilities.ModbusProtocol;
