@@ -483,7 +483,8 @@ namespace PL2100_Utilities
 
             try
             {
-                Microsoft.Win32.RegistryKey rkCom = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
+                // The key is closed when the try block is left, on success or failure.
+                using Microsoft.Win32.RegistryKey rkCom = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
 
                 // OpenSubKey returns null when the key is missing. The NullReferenceException that
                 // follows is a SystemException, so its message is what gets returned.
@@ -568,7 +569,8 @@ namespace PL2100_Utilities
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));
-                StreamReader reader = new StreamReader(fname);
+                // The file is closed when the try block is left, also when deserialization throws.
+                using StreamReader reader = new StreamReader(fname);
 
                 XmlReaderSettings settings = new XmlReaderSettings();
                 // DTDs are refused and no external resolver is set, so the settings file cannot
@@ -594,8 +596,9 @@ namespace PL2100_Utilities
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(Config));
-                // StreamWriter creates the file or overwrites it.
-                StreamWriter writer = new StreamWriter(fname);
+                // StreamWriter creates the file or overwrites it, and is closed when the try block
+                // is left, also when serialization throws.
+                using StreamWriter writer = new StreamWriter(fname);
                 serializer.Serialize(writer, conf);
                 writer.Close();
                 return "OK";

@@ -62,8 +62,11 @@ namespace PL2100_Utilities.Tests
             Config before = files.conf;
 
             Assert.NotEqual("OK", files.OpenXMLFile(Path.Combine(Path.GetTempPath(), "no-such-settings.xml")));
-            Assert.NotEqual("OK", files.OpenXMLFile(WriteTemp("<Config><Serial>")));
+            string malformed = WriteTemp("<Config><Serial>");
+            Assert.NotEqual("OK", files.OpenXMLFile(malformed));
             Assert.Same(before, files.conf);
+            // The failed open leaves the file free, so the settings can be saved over it.
+            Assert.Equal("OK", files.SaveXMLFile(malformed));
         }
     }
 }
