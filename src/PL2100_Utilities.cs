@@ -489,8 +489,7 @@ namespace PL2100_Utilities
                 // OpenSubKey returns null when the key is missing. The NullReferenceException that
                 // follows is a SystemException, so its message is what gets returned.
                 int n = rkCom.ValueCount;
-                string[] vName = new string[n];
-                vName = rkCom.GetValueNames();
+                string[] vName = rkCom.GetValueNames();
                 for (int i = 0; i < n; i++)
                 {
                     string sVal = (string)rkCom.GetValue(vName[i]);
