@@ -441,8 +441,8 @@ namespace PL2100_Utilities
             nBuff[n++] = 0x3A; // :
             for (i = 0; i < pBuff.Length; i++)
             {
-                nBuff[n++] = _HEX_ASCII((byte)(pBuff[i] >> 4));
-                nBuff[n++] = _HEX_ASCII((byte)(pBuff[i] & 0x0F));
+                nBuff[n++] = _HEX_ASCII(pBuff[i] >> 4);
+                nBuff[n++] = _HEX_ASCII(pBuff[i] & 0x0F);
                 mframe.checkSum += pBuff[i];
             }
             // The LRC is the two's complement of the byte sum. For example, a sum of 0x104 becomes
@@ -450,8 +450,8 @@ namespace PL2100_Utilities
             mframe.checkSum = ~mframe.checkSum + 0x01;
             mframe.checkSum &= 0x0ff;
 
-            nBuff[n++] = _HEX_ASCII((byte)(mframe.checkSum >> 4));
-            nBuff[n++] = _HEX_ASCII((byte)(mframe.checkSum & 0x0F));
+            nBuff[n++] = _HEX_ASCII(mframe.checkSum >> 4);
+            nBuff[n++] = _HEX_ASCII(mframe.checkSum & 0x0F);
             nBuff[n++] = 0x0D;
             nBuff[n++] = 0x0A;
 
